@@ -1,0 +1,7 @@
+namespace Dranonia.Core;
+
+public sealed record AgentNodeCreationContinuation(
+    bool Handled,
+    bool Cancelled,
+    AgentNodeCreationIntent? Intent,
+    string Message = "");

@@ -1,0 +1,22 @@
+namespace Dranonia.Core;
+
+public enum NodeRunState
+{
+    Draft,
+    Ready,
+    Queued,
+    Running,
+    Completed,
+    Cancelled,
+    Failed,
+    /// <summary>
+    /// Recoverable is a separate state from Failed.
+    /// </summary>
+    Recoverable
+}
+
+public enum WorkflowIssueSeverity
+{
+    Warning,
+    Error
+}
