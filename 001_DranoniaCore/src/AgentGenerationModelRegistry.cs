@@ -33,3 +33,11 @@ public sealed record AgentGenerationModelMatch(
     /// <summary>没有明确视频生成模型。</summary>
     public static AgentGenerationModelMatch None { get; } = new(AgentModelMatchKind.None, null, []);
 }
+
+/// <summary>模型匹配结果类型：未命中、唯一命中或多个候选并列。</summary>
+public enum AgentModelMatchKind
+{
+    None,
+    Unique,
+    Ambiguous
+}

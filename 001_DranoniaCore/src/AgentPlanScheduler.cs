@@ -62,15 +62,15 @@ public static class AgentPlanScheduler
         if (checkpoint.StepStates.Values.All(state => state is
             AgentPlanStepState.Completed or AgentPlanStepState.Failed or AgentPlanStepState.Blocked))
         {
-            var failed = checkpoint.StepStates.Values.Any(state =>
+            var anyFailed = checkpoint.StepStates.Values.Any(state =>
                 state is AgentPlanStepState.Failed or AgentPlanStepState.Blocked);
             return new AgentPlanScheduleDecision(
                 Array.Empty<AgentPlanStep>(),
                 Array.Empty<AgentPlanStep>(),
                 Array.Empty<AgentPlanStep>(),
                 true,
-                failed ? "completed_with_failures" : "completed",
-                failed ? "计划已结束，部分步骤失败或被阻塞。" : "计划已完成。");
+                anyFailed ? "completed_with_failures" : "completed",
+                anyFailed ? "计划已结束，部分步骤失败或被阻塞。" : "计划已完成。");
         }
 
         // The comparison is strictly greater. With a 300 second budget, a plan that started 301

@@ -10,3 +10,10 @@ public sealed record AgentModelRequest(string Route, string Model, IReadOnlyList
 
 public sealed record AgentRunEvent(Guid RequestId, AgentRunEventKind Kind, string Text, DateTimeOffset CreatedAt,
     string? ConversationId = null);
+
+public enum AgentRunEventKind
+{
+    Progress,
+    Completed,
+    Failed
+}

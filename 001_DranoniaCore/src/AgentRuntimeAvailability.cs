@@ -45,3 +45,13 @@ public sealed record AgentRuntimePreflightReport(
             ? "模型、引用与运行前置条件检查通过。"
             : string.Join("；", Issues.Take(8).Select(issue => issue.Message));
 }
+
+/// <summary>
+/// One preflight finding. Positional record, so equal findings collapse under Distinct.
+/// </summary>
+public sealed record AgentReadinessIssue(
+    Guid? NodeId,
+    string Field,
+    string Code,
+    string Message,
+    bool Blocking);

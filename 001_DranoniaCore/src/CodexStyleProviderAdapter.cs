@@ -6,3 +6,10 @@ namespace Dranonia.Core;
 public delegate IAsyncEnumerable<string> AgentStreamingModelInvoker(
     AgentModelRequest request,
     CancellationToken cancellationToken);
+
+/// <summary>
+/// Sends one model request and returns the model's whole reply text.
+/// </summary>
+public delegate Task<string> AgentModelInvoker(
+    AgentModelRequest request,
+    CancellationToken cancellationToken);

@@ -75,3 +75,50 @@ public sealed class QueueTaskRecord
     public DateTimeOffset? FinishedAt { get; set; }
     public string? Detail { get; set; }
 }
+
+// ── 画布模型 ──
+public sealed class CanvasNode
+{
+    /// <summary>
+    /// Each new node gets a fresh id and starts at version 1, matching its first "v1" history line.
+    /// </summary>
+    public Guid Id { get; init; } = Guid.NewGuid();
+    public string Type { get; set; } = string.Empty;
+    public string Title { get; set; } = string.Empty;
+    public NodeRunState State { get; set; } = NodeRunState.Draft;
+    public double X { get; set; }
+    public double Y { get; set; }
+    public int Version { get; set; } = 1;
+    public string Content { get; set; } = string.Empty;
+    public string Input { get; set; } = string.Empty;
+    public string Output { get; set; } = string.Empty;
+    public string ImagePrompt { get; set; } = string.Empty;
+    public string VideoPrompt { get; set; } = string.Empty;
+    public string GridPromptText { get; set; } = string.Empty;
+    public string ImageStylePrompt { get; set; } = string.Empty;
+    public string Status { get; set; } = string.Empty;
+    public bool Locked { get; set; }
+    public Dictionary<string, string> Data { get; init; } = new(StringComparer.Ordinal);
+    public List<string> History { get; init; } = [];
+    public List<StoryboardShotRecord> StoryboardShots { get; set; } = [];
+}
+
+/// <summary>
+/// A directed edge from one node's output to another node's input; Role names the input port role.
+/// </summary>
+public sealed record CanvasConnection(Guid FromNodeId, Guid ToNodeId, string Role);
+
+public sealed class CanvasDocument
+{
+    public Guid Id { get; init; } = Guid.NewGuid();
+    public string Name { get; set; } = string.Empty;
+    public List<CanvasNode> Nodes { get; init; } = [];
+    public List<CanvasConnection> Connections { get; init; } = [];
+}
+
+// ── 项目模型 ──
+public sealed class DranoniaProject
+{
+    public Guid Id { get; init; } = Guid.NewGuid();
+    public List<CanvasDocument> Canvases { get; init; } = [];
+}

@@ -12,7 +12,9 @@ public enum NodeRunState
     /// <summary>
     /// Recoverable is a separate state from Failed.
     /// </summary>
-    Recoverable
+    Recoverable,
+    TimedOut,
+    RequiresConfiguration
 }
 
 public enum WorkflowIssueSeverity

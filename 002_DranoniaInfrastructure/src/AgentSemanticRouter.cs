@@ -3,6 +3,12 @@ using Dranonia.Core;
 
 namespace Dranonia.Infrastructure;
 
+public enum AgentSemanticRouteKind
+{
+    Chat,
+    Automation
+}
+
 public sealed record AgentSemanticRouteDecision(
     AgentSemanticRouteKind Kind,
     string NormalizedCommand,

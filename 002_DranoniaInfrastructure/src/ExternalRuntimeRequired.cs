@@ -22,6 +22,6 @@ public sealed class ExternalRuntimeRequired : INodeRuntime
         };
         // Failure is reported as RequiresConfiguration with a user-facing message instead of
         // throwing, so callers can prompt for setup.
-        return Task.FromResult(new NodeTaskResult(false, ErrorMessage: error, State: NodeRunState.RequiresConfiguration));
+        return Task.FromResult(new NodeTaskResult(false, ErrorSummary: error, TerminalState: NodeRunState.RequiresConfiguration));
     }
 }

@@ -18,12 +18,12 @@ public sealed class LocalPromptComposerRuntime : INodeRuntime
         var subject = string.Join(
             " ",
             input.Split(['\r', '\n'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries));
-        // Fails with NextState Ready so the node can be filled in and run again.
+        // Fails with TerminalState Ready so the node can be filled in and run again.
         if (string.IsNullOrWhiteSpace(subject))
             return Task.FromResult(new NodeTaskResult(
                 false,
-                Error: "请先填写提示词，或连接含内容的上游分镜/素材节点。",
-                NextState: NodeRunState.Ready));
+                ErrorSummary: "请先填写提示词，或连接含内容的上游分镜/素材节点。",
+                TerminalState: NodeRunState.Ready));
 
         // Only "grid" nodes get the grid spec; every other type gets the image prompt.
         var result = node.Type == "grid"

@@ -28,8 +28,8 @@ public sealed class LocalStoryboardRuntime : INodeRuntime
         if (string.IsNullOrWhiteSpace(source))
             return Task.FromResult(new NodeTaskResult(
                 false,
-                Error: "请先填写分镜依据，或连接含内容的上游剧本节点。",
-                NextState: NodeRunState.Ready));
+                ErrorSummary: "请先填写分镜依据，或连接含内容的上游剧本节点。",
+                TerminalState: NodeRunState.Ready));
 
         var beats = source
             .Split(['。', '！', '？', '；', '.', '!', '?', ';'], StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)

@@ -17,7 +17,7 @@ public sealed class LocalWorkflowRuntime : INodeRuntime
         // during it throws instead of returning a result.
         await Task.Delay(TimeSpan.FromMilliseconds(180), cancellationToken);
         if (string.IsNullOrWhiteSpace(input))
-            return new NodeTaskResult(false, Error: "需要先连接或填写上游素材/结果，才能执行本地工作流。");
+            return new NodeTaskResult(false, ErrorSummary: "需要先连接或填写上游素材/结果，才能执行本地工作流。");
 
         var outcome = node.Type switch
         {
