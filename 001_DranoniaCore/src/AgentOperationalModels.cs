@@ -63,7 +63,7 @@ public static class AgentCheckpointCompatibility
             if (document.RootElement.ValueKind != JsonValueKind.Object) return -1;
             if (!document.RootElement.TryGetProperty("Version", out var value) &&
                 !document.RootElement.TryGetProperty("version", out value)) return 0;
-            return value.TryGetInt32(out var version) ? version : -1;
+            return value.ValueKind == JsonValueKind.Number && value.TryGetInt32(out var version) ? version : -1;
         }
         catch (JsonException) { return -1; }
     }

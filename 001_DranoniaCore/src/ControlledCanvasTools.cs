@@ -651,9 +651,11 @@ public sealed class ControlledCanvasTools
     }
     /// <summary>
     /// Hex SHA-256 of the JSON form of the whole command. Any differing property, including an
-    /// approval ticket, produces a different signature.
+    /// approval ticket, produces a different signature. NaN and infinite coordinates serialize by
+    /// name, so the position check can still refuse them.
     /// </summary>
-    private static string Signature<T>(T value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value))));
+    private static string Signature<T>(T value) => Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(JsonSerializer.Serialize(value, SignatureOptions))));
+    private static readonly JsonSerializerOptions SignatureOptions = new() { NumberHandling = System.Text.Json.Serialization.JsonNumberHandling.AllowNamedFloatingPointLiterals };
     private static bool WouldCreateCycle(CanvasDocument canvas, Guid from, Guid to) => WouldCreateCycle(canvas.Connections, from, to);
     /// <summary>
     /// Follows outgoing edges from the target. Reaching the source means the new edge would close a
