@@ -31,13 +31,10 @@ public sealed class PlanWithModelTests
     private static async Task<(AgentPlanningResult Result, int Calls)> PlanWithFilmSkill(string reply)
     {
         using var cache = new TempFile(FilmLibrary);
-        var calls = 0;
-        var planner = new AgentExecutionPlanner(
-            (_, _) => { calls++; return Task.FromResult(reply); },
-            new CachedCreativeLibrarySkillResolver(cache.Path));
+        var (planner, requests) = Planner(new CachedCreativeLibrarySkillResolver(cache.Path), reply);
         var request = new AgentRequestEnvelope { Text = "创建节点", Skills = [new AgentSkillReference("film", "短片")] };
         var result = await planner.PlanAsync(request, new ControlledCanvasTools((_, _) => true).GetContext(new CanvasDocument()));
-        return (result, calls);
+        return (result, requests.Count);
     }
 
     [Fact]
