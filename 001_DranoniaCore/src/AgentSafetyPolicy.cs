@@ -6,7 +6,7 @@ public static class AgentSafetyPolicy
     /// CreditConsuming passes here too, and RequiresExplicitApproval flags it separately.
     /// </summary>
     public static bool CanAutoExecute(NodeAutomationRisk risk)
-        => risk is NodeAutomationRisk.ReadOnly or NodeAutomationRisk.CreditConsuming;
+        => risk is NodeAutomationRisk.ReadOnly or NodeAutomationRisk.CanvasMutation or NodeAutomationRisk.CreditConsuming;
 
     public static bool RequiresExplicitApproval(NodeAutomationRisk risk)
         => risk == NodeAutomationRisk.CreditConsuming;

@@ -131,8 +131,8 @@ public static class AgentWorkflowDraftNormalizer
             : string.Empty;
 
     /// <summary>
-    /// A missing property yields 0.
+    /// A missing property, or one that is not a JSON number, yields 0.
     /// </summary>
     private static double Number(JsonElement element, string name)
-        => element.TryGetProperty(name, out var value) && value.TryGetDouble(out var number) ? number : 0;
+        => element.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.Number && value.TryGetDouble(out var number) ? number : 0;
 }

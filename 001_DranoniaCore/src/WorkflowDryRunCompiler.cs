@@ -30,7 +30,8 @@ public static class WorkflowDryRunCompiler
             // Port checks apply only to edges into planned nodes; edges into manual or
             // out-of-scope nodes are not validated.
             if (contract is not { SupportsAutomation: true } || (scope is not null && !executionNodes.ContainsKey(target.Id))) continue;
-            // A blank role matches any input port that accepts the source type.
+            // A blank role, or a port's own name, matches an input port that accepts the source
+            // type.
             if (!TryResolvePort(contract, source.Type, edge.Role, out _))
             {
                 issues.Add(new(WorkflowIssueSeverity.Error, "connection_contract_mismatch", $"“{source.Title}”不能绑定到“{target.Title}”的任何自动化输入端口（角色：{DisplayRole(edge.Role)}）。", target.Id, source.Id, target.Id));
@@ -125,8 +126,8 @@ public static class WorkflowDryRunCompiler
     {
         var normalizedRole = role?.Trim() ?? string.Empty;
         // The first port in declaration order wins. The role is trimmed, so " firstFrame " matches
-        // "firstFrame".
-        port = target.Inputs.FirstOrDefault(candidate => candidate.AcceptedNodeTypes.Contains(sourceType) && (candidate.AcceptedRoles.Contains(normalizedRole) || normalizedRole.Length == 0));
+        // "firstFrame"; the port's own name, such as "reference-image", is accepted too.
+        port = target.Inputs.FirstOrDefault(candidate => candidate.AcceptedNodeTypes.Contains(sourceType) && (candidate.AcceptedRoles.Contains(normalizedRole) || normalizedRole == candidate.Name || normalizedRole.Length == 0));
         return port is not null;
     }
 

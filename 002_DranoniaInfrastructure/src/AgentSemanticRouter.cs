@@ -101,8 +101,9 @@ public sealed class AgentSemanticRouter
             decision = new AgentSemanticRouteDecision(mode == "automation" ? AgentSemanticRouteKind.Automation : AgentSemanticRouteKind.Chat, normalizedCommand, reason, confidence);
             return true;
         }
-        catch (JsonException)
+        catch (Exception exception) when (exception is JsonException or InvalidOperationException)
         {
+            // InvalidOperationException: a field of the wrong JSON kind, such as a string confidence.
             return false;
         }
     }

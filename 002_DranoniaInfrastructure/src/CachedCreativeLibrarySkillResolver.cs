@@ -7,7 +7,7 @@ public sealed class CachedCreativeLibrarySkillResolver(string cachePath, IAgentS
 {
     private static readonly string[] SafeDefaultTools =
     [
-        "canvas.get_context",
+        "canvas.inspect",
         "canvas.compile_workflow",
         "canvas.validate_workflow",
         "canvas.get_execution_status",

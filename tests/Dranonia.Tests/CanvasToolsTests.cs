@@ -170,6 +170,19 @@ public sealed class CanvasToolsTests
     }
 
     [Fact]
+    public void AssetAttachedWithItsDefaultRoleCompilesAndBinds()
+    {
+        var target = Add("imageGen");
+        target.ImagePrompt = "猫";
+        using var file = new TempFile("png", ".png");
+        _assets.Add(file.Path);
+        var attached = _tools.AttachAsset(_canvas, new CanvasAttachAssetCommand(_canvas.Id, target.Id, "image", file.Path, "", 0, 0, " ", "a"));
+
+        Assert.True(WorkflowDryRunCompiler.Compile(_canvas).IsValid);
+        Assert.Equal((attached.NodeId!.Value, "reference-image"), NodeInputBindingService.Bind(_canvas, target.Id).Bindings.Select(item => (item.SourceNodeId, item.Role)).Single());
+    }
+
+    [Fact]
     public void RunsNeedAOneTimeApproval()
     {
         var image = Add("imageGen");

@@ -11,7 +11,7 @@ public sealed class DraftNormalizerTests
     public void ModelDraftIsParsedAndNormalisedToCanvasFields()
     {
         var nodes = AgentWorkflowDraftNormalizer.ParseNodes(JsonSerializer.Deserialize<JsonElement>("""
-            [{"ref":" v ","type":"videoGen","title":"海边","x":12.5,"fields":{"duration":"5秒","aspectRatio":"9:16","count":2,"nested":{"a":1},"videoPrompt":" 海浪 "}},"跳过"]
+            [{"ref":" v ","type":"videoGen","title":"海边","x":12.5,"y":"120","fields":{"duration":"5秒","aspectRatio":"9:16","count":2,"nested":{"a":1},"videoPrompt":" 海浪 "}},"跳过"]
             """));
         var draft = Assert.Single(nodes);
         Assert.Equal(("v", 12.5, 0d, "2"), (draft.Ref, draft.X, draft.Y, draft.Fields!["count"]));

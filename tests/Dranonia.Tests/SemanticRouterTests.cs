@@ -43,6 +43,8 @@ public sealed class SemanticRouterTests
     [InlineData("{\"mode\":\"chat\",\"confidence\":-0.2}", true, 0)]
     [InlineData("} {", false, 0)]
     [InlineData("{\"mode\":\"chat\",", false, 0)]
+    [InlineData("{\"mode\":\"chat\",\"confidence\":\"0.9\"}", false, 0)]
+    [InlineData("{\"mode\":1}", false, 0)]
     public void TryParseNeedsAKnownModeAndClampsConfidence(string raw, bool parsed, double confidence)
     {
         Assert.Equal(parsed, AgentSemanticRouter.TryParse(raw, out var decision));

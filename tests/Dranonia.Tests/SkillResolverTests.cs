@@ -54,6 +54,7 @@ public sealed class SkillResolverTests
 
         Assert.Equal(("film", "1"), (skill!.Name, skill.Version));
         Assert.Contains("canvas.apply_workflow", skill.ToolAllowList);
+        Assert.Contains("canvas.inspect", skill.ToolAllowList);
         Assert.Equal([("topic", "text", false), ("mood", "radio", true)], skill.InputDefinitions.Select(input => (input.Key, input.Kind, input.Required)));
         Assert.Equal(["悲", "喜"], skill.InputDefinitions[1].ChoiceOptions);
         Assert.Null(skill.Workflow);

@@ -37,6 +37,7 @@ public sealed class SpendingGuardTests
     public void CreditRiskNeedsExplicitApproval()
     {
         Assert.True(AgentSafetyPolicy.CanAutoExecute(NodeAutomationRisk.ReadOnly));
+        Assert.True(AgentSafetyPolicy.CanAutoExecute(NodeAutomationRisk.CanvasMutation));
         Assert.True(AgentSafetyPolicy.CanAutoExecute(NodeAutomationRisk.CreditConsuming));
         Assert.True(AgentSafetyPolicy.RequiresExplicitApproval(NodeAutomationRisk.CreditConsuming));
         Assert.False(AgentSafetyPolicy.RequiresExplicitApproval(NodeAutomationRisk.CanvasMutation));
