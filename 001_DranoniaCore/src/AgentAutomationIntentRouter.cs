@@ -137,7 +137,7 @@ public static partial class AgentAutomationIntentRouter
         // The captured model text is at most 48 characters and stops at the first Chinese or ASCII
         // clause separator.
         var match = Regex.Match(value,
-            "(?:使用|改用|选择|模型(?:为|是|：|:)?)(?<model>[^，。；;]{1,48})",
+            "(?:使用|改用|选择|模型(?:为|是|：|:)?)(?<model>[^，,。；;]{1,48})",
             RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         if (!match.Success) return false;
         var model = match.Groups["model"].Value;
@@ -253,11 +253,12 @@ public static partial class AgentAutomationIntentRouter
         var duration = value.StartsWith("duration:", StringComparison.OrdinalIgnoreCase)
                        && int.TryParse(value[9..].Trim(), out var p) ? p
             : parsedUpdate.DurationSeconds ?? pending.DurationSeconds;
-        // A video node uses the jimeng template if the chosen model's fields say so or the reply
-        // mentions 即梦.
+        // A video node uses the jimeng template if the chosen model's fields say so, the reply
+        // mentions 即梦, or the reply names no model and the pending command asked for 即梦.
         var jimeng = nodeType == "videoGen" && (
             model?.Fields.GetValueOrDefault("data.videoTemplate") == "jimeng" ||
-            value.Contains("即梦", StringComparison.OrdinalIgnoreCase));
+            value.Contains("即梦", StringComparison.OrdinalIgnoreCase) ||
+            (model is null && pending.JimengRequested));
         var noModel = model is null && AgentGenerationCapabilityRegistry.LooksLikeExplicitModelRequest(value);
         var intent = new AgentNodeCreationIntent(
             nodeType, pending.Prompt, ratio, duration,

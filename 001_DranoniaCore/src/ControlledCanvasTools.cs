@@ -341,8 +341,8 @@ public sealed class ControlledCanvasTools
                 case "videoPrompt": node.VideoPrompt = Clean(value, string.Empty, 12000); break;
                 case "status": node.Status = Clean(value, string.Empty, 500); break;
                 // Only "data." fields reach this branch because IsWritableField ran first. Values
-                // are cut to 2000 characters.
-                default: node.Data[field["data.".Length..]] = Clean(value, string.Empty, 2000); break;
+                // are cut to 2000 characters, the recipe task brief to 12000.
+                default: node.Data[field["data.".Length..]] = Clean(value, string.Empty, field == "data.recipeTaskBrief" ? 12000 : 2000); break;
             }
         }
         // Incremented once per call, so several fields, or none, advance the version by exactly
@@ -644,7 +644,7 @@ public sealed class ControlledCanvasTools
                 case "imagePrompt": node.ImagePrompt = Clean(value, string.Empty, 12000); break;
                 case "videoPrompt": node.VideoPrompt = Clean(value, string.Empty, 12000); break;
                 case "status": node.Status = Clean(value, string.Empty, 500); break;
-                default: node.Data[field["data.".Length..]] = Clean(value, string.Empty, 2000); break;
+                default: node.Data[field["data.".Length..]] = Clean(value, string.Empty, field == "data.recipeTaskBrief" ? 12000 : 2000); break;
             }
         }
         return null;

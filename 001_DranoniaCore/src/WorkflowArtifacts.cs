@@ -83,7 +83,7 @@ public static class NodeInputBindingService
                 continue;
             }
 
-            bindings.Add(new NodeBoundInput(source.Id, target.Id, valueKind, role, kind, value, source.Version));
+            bindings.Add(new NodeBoundInput(source.Id, target.Id, port, role, kind, value, source.Version));
             if (apply)
                 target.Data[$"boundInput:{source.Id:N}"] = $"v1|{valueKind}|{role}|{port}|{source.Version}";
             if (kind == "text" && apply)

@@ -108,8 +108,8 @@ public static class WorkflowDryRunCompiler
         // h3Mode matches case-sensitively, while jimengMode below ignores case.
         if (string.Equals(h3Mode, "firstLast", StringComparison.Ordinal))
         {
-            var firstCount = imageInputs.Count(edge => string.Equals(edge.Role, "firstFrame", StringComparison.Ordinal));
-            var lastCount = imageInputs.Count(edge => string.Equals(edge.Role, "lastFrame", StringComparison.Ordinal));
+            var firstCount = imageInputs.Count(edge => string.Equals(edge.Role?.Trim(), "firstFrame", StringComparison.Ordinal));
+            var lastCount = imageInputs.Count(edge => string.Equals(edge.Role?.Trim(), "lastFrame", StringComparison.Ordinal));
             // Exactly one of each is required; for example, two firstFrame edges and one lastFrame
             // edge fail.
             if (firstCount != 1 || lastCount != 1)

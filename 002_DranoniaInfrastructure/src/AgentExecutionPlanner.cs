@@ -54,9 +54,10 @@ public sealed class AgentExecutionPlanner
         {
             using var document = JsonDocument.Parse(rawJson.Trim());
             var root = document.RootElement;
-            // Both fields are required: a non-blank string answer and a real JSON boolean. A
-            // string "true" is rejected.
-            if (root.TryGetProperty("answer", out var answer)
+            // The reply must be a JSON object, and both fields are required: a non-blank string
+            // answer and a real JSON boolean. A string "true" is rejected.
+            if (root.ValueKind == JsonValueKind.Object
+                && root.TryGetProperty("answer", out var answer)
                 && answer.ValueKind == JsonValueKind.String
                 && !string.IsNullOrWhiteSpace(answer.GetString())
                 && root.TryGetProperty("complete", out var complete)

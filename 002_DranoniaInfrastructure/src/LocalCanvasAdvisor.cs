@@ -24,9 +24,9 @@ public sealed class LocalCanvasAdvisor
         var scripts = canvas.Nodes.Where(node => node.Type == "script").ToList();
         var storyboards = canvas.Nodes.Where(node => node.Type == "storyboard").ToList();
         var production = canvas.Nodes.Where(node => node.Type is "prompt" or "grid").ToList();
-        // Only Ready nodes of the listed types count here. Nodes in other states are left out of
-        // both the hint and the summary count.
-        var modelBacked = canvas.Nodes.Where(node => ModelBackedTypes.Contains(node.Type) && node.State == NodeRunState.Ready).ToList();
+        // Only Ready and RequiresConfiguration nodes of the listed types count here. Nodes in other
+        // states are left out of both the hint and the summary count.
+        var modelBacked = canvas.Nodes.Where(node => ModelBackedTypes.Contains(node.Type) && node.State is NodeRunState.Ready or NodeRunState.RequiresConfiguration).ToList();
 
         if (scripts.Count == 0 || scripts.All(node => string.IsNullOrWhiteSpace(node.Content)))
             guidance.Add("先在剧本节点填写本地创作依据，再运行分镜脚本。");

@@ -35,7 +35,7 @@ public sealed class LocalComfyUiHealthProbe
                     : "版本未知";
             return new ComfyUiHealthResult(endpoint, true, version);
         }
-        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException)
+        catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException)
         {
             return new ComfyUiHealthResult(endpoint, false, Error: "本地服务未响应");
         }

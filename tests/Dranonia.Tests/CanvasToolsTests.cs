@@ -148,6 +148,8 @@ public sealed class CanvasToolsTests
         Assert.True(Patch(revision, "p1", [new(node.Id, 1, content)]).Replayed);
         Assert.Equal("revision_conflict", Patch(revision, "p2", [new(node.Id, 2, content)]).Code);
         Assert.Equal("revision_conflict", Patch(null, "", [new(node.Id, 2, content)]).Code);
+        Assert.True(Patch(AgentCanvasRevision.Compute(_canvas), "", [new(node.Id, 2, new Dictionary<string, string> { ["data.recipeTaskBrief"] = new string('长', 3000) })]).Success);
+        Assert.Equal(3000, node.Data["recipeTaskBrief"].Length);
     }
 
     [Fact]

@@ -82,6 +82,7 @@ public sealed class IntentRouterTests
         var free = AgentAutomationIntentRouter.ResolveNodeCreationContinuation(original, "比例 9:16，时长 10 秒");
         Assert.Equal(("9:16", 10), (free.Intent!.Ratio, free.Intent.DurationSeconds));
         Assert.Equal(12, AgentAutomationIntentRouter.ResolveNodeCreationContinuation(original, "duration:12").Intent!.DurationSeconds);
+        Assert.True(AgentAutomationIntentRouter.ResolveNodeCreationContinuation("创建即梦视频节点，提示词：海浪", "ratio:9:16").Intent!.JimengRequested);
 
         Assert.False(AgentAutomationIntentRouter.ResolveNodeCreationContinuation("你好", "model:seedance2.0").Handled);
         Assert.False(AgentAutomationIntentRouter.ResolveNodeCreationContinuation(original, " ").Handled);

@@ -182,6 +182,7 @@ public sealed class PlanWithModelTests
     [InlineData("""{"answer":"画布有两个节点","complete":true}""", "画布有两个节点", true)]
     [InlineData("""{"answer":"画布有两个节点","complete":"true"}""", null, false)]
     [InlineData("不是 JSON", null, false)]
+    [InlineData("""["画布有两个节点"]""", null, false)]
     public async Task ReadOnlySummaryNeedsAnAnswerAndARealFlag(string reply, string? answer, bool complete)
     {
         var plan = new AgentExecutionPlan { Goal = "读取画布" };
