@@ -251,7 +251,7 @@ public static partial class AgentAutomationIntentRouter
             : string.IsNullOrWhiteSpace(parsedUpdate.Ratio) ? pending.Ratio : parsedUpdate.Ratio;
         // "duration:" with a non-integer falls back to the re-parsed or pending duration.
         var duration = value.StartsWith("duration:", StringComparison.OrdinalIgnoreCase)
-                       && int.TryParse(value[9..].Trim(), out var p) ? p
+                       && int.TryParse(value[9..].Trim(), out var explicitDuration) ? explicitDuration
             : parsedUpdate.DurationSeconds ?? pending.DurationSeconds;
         // A video node uses the jimeng template if the chosen model's fields say so, the reply
         // mentions 即梦, or the reply names no model and the pending command asked for 即梦.

@@ -23,7 +23,7 @@ public static partial class AgentGenerationCapabilityRegistry
         var candidates = new List<(AgentGenerationModelDefinition Model, int Score, string Token)>();
         foreach (var model in ForNodeType(nodeType))
         {
-            var value = 0; var token = string.Empty;
+            var bestScore = 0; var token = string.Empty;
             foreach (var raw in model.Aliases.Append(model.Key).Append(model.Label))
             {
                 var alias = Compact(raw);
@@ -36,7 +36,7 @@ public static partial class AgentGenerationCapabilityRegistry
                     var score = 1000 + alias.Length;
                     // On an exact hit the raw alias is kept as the token. On a fuzzy hit the
                     // user's input token is kept instead.
-                    if (score > value) { value = score; token = raw; }
+                    if (score > bestScore) { bestScore = score; token = raw; }
                     continue;
                 }
                 // Only aliases that contain a digit get near-spelling matching. An alias like
@@ -50,10 +50,10 @@ public static partial class AgentGenerationCapabilityRegistry
                     // is 1 and the score is 800 - 20 + 14 = 794.
                     var allowed = alias.Length >= 10 ? 2 : 1;
                     var score = 800 - distance * 20 + alias.Length;
-                    if (distance <= allowed && score > value) { value = score; token = input; }
+                    if (distance <= allowed && score > bestScore) { bestScore = score; token = input; }
                 }
             }
-            if (value > 0) candidates.Add((model, value, token));
+            if (bestScore > 0) candidates.Add((model, bestScore, token));
         }
         if (candidates.Count == 0) return AgentGenerationModelMatch.None;
         var maximum = candidates.Max(item => item.Score);

@@ -31,7 +31,7 @@ public static class AgentProviderResponseText
             {
                 if (part.ValueKind != JsonValueKind.Object)
                     continue;
-                var type = part.TryGetProperty("type", out var itype) ? itype.GetString() : null;
+                var type = part.TryGetProperty("type", out var partType) ? partType.GetString() : null;
                 // A part without a type is still treated as text.
                 if ((type is null or "text" or "output_text") &&
                     part.TryGetProperty("text", out var text) && text.ValueKind == JsonValueKind.String)
@@ -50,7 +50,7 @@ public static class AgentProviderResponseText
             foreach (var item in outputItems.EnumerateArray())
             {
                 if (item.ValueKind != JsonValueKind.Object ||
-                    !item.TryGetProperty("type", out var itype) || itype.GetString() != "message")
+                    !item.TryGetProperty("type", out var itemType) || itemType.GetString() != "message")
                     continue;
                 // Items with no role are kept, and only an explicit non-assistant role is skipped.
                 if (item.TryGetProperty("role", out var role) && role.GetString() != "assistant")

@@ -135,7 +135,7 @@ public sealed class ControlledCanvasTools
         var cycleNodes = FindCycleNodes(dependencies);
         var allNodes = canvas.Nodes.ToDictionary(node => node.Id);
         var completed = new List<CanvasWorkflowNodePlan>();
-        var attention = new List<CanvasWorkflowNodePlan>();
+        var active = new List<CanvasWorkflowNodePlan>();
         var ready = new List<CanvasWorkflowNodePlan>();
         var waiting = new List<CanvasWorkflowNodePlan>();
         var blocked = new List<CanvasWorkflowNodePlan>();
@@ -150,12 +150,12 @@ public sealed class ControlledCanvasTools
             {
                 case 0: ready.Add(plan); break;
                 case 1: waiting.Add(plan); break;
-                case 2: attention.Add(plan); break;
+                case 2: active.Add(plan); break;
                 case 3: completed.Add(plan); break;
                 default: blocked.Add(plan); break;
             }
         }
-        return new CanvasWorkflowPlan(canvas.Id, ready, waiting, attention, completed, blocked);
+        return new CanvasWorkflowPlan(canvas.Id, ready, waiting, active, completed, blocked);
 
         (int Category, string Reason) Evaluate(Guid nodeId)
         {

@@ -793,7 +793,7 @@ public sealed class AgentExecutionPlanner
                 };
             }),
             connections = canvas.Connections.Where(edge => visibleIds.Contains(edge.FromNodeId) && visibleIds.Contains(edge.ToNodeId)).Take(80),
-            registriedCapabilities = NodeCapabilityRegistry.All.Select(capability => new
+            registeredCapabilities = NodeCapabilityRegistry.All.Select(capability => new
             {
                 capability.NodeType,
                 capability.ContractVersion,
