@@ -46,7 +46,7 @@ public static class StandInModel
         {
             return JsonSerializer.Serialize(new
             {
-                version = 1,
+                version = AgentExecutionPlanContract.CurrentVersion,
                 goal = text,
                 status = "completed",
                 steps = Array.Empty<object>(),
@@ -76,7 +76,7 @@ public static class StandInModel
         var label = NodeCatalog.Get(intent.NodeType).Title;
         return JsonSerializer.Serialize(new
         {
-            version = 1,
+            version = AgentExecutionPlanContract.CurrentVersion,
             goal = $"创建{label}节点",
             status = "ready",
             steps = new[]

@@ -4,7 +4,7 @@ namespace Dranonia.Core;
 /// <param name="NodeType">模型节点类型。</param>
 /// <param name="Key">provider 模型 key。</param>
 /// <param name="Label">展示名。</param>
-/// <param name="Aliases">和模型能力无关的用户（説法）别名。</param>
+/// <param name="Aliases">和模型能力无关的用户（说法）别名。</param>
 /// <param name="Fields">模型要求的 provider 字段。</param>
 /// <param name="MinimumDuration">最小时长限制。</param>
 /// <param name="MaximumDuration">最大时长限制。</param>

@@ -48,7 +48,7 @@ public sealed record AgentInputChoice(string Label, IReadOnlyList<string> Option
         // "@@" splits the display label from the value. With nothing before or after it, the whole
         // text serves as both.
         if (separator <= 0 || separator >= option.Length - 2) return (option, option);
-        var displayLabel = option[..separator].Trim(); return (displayLabel, Clean(option[(separator + 2)..]));
+        return (option[..separator].Trim(), Clean(option[(separator + 2)..]));
     }
 
     private static string Clean(string value) => value.Trim().Trim('“', '”', '"', '\'', ' ', '。', '；', ';');

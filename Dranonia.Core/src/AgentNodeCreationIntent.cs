@@ -1,5 +1,3 @@
-using Dranonia.Core;
-
 namespace Dranonia.Core;
 
 public sealed record AgentNodeCreationIntent(
